@@ -9,7 +9,7 @@ Xvfb :97 > /dev/null 2>&1 & display=$!
 trap 'kill $server $display' EXIT
 for i in $(seq 100); do curl -sf -o /dev/null http://127.0.0.1:$port/full-client.sig && break; sleep 0.2; done
 dotnet build tests -v q -nologo
-export DISPLAY=:97 GALAXY_UPDATE_URL=http://127.0.0.1:$port/ MONO_IOMAP=all
+export DISPLAY=:97 GALAXY_UPDATE_URL=http://127.0.0.1:$port/
 mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe tests/bin/Debug/net48/GalaxyLauncher.Tests.dll -noshadow | tee /tmp/galaxy-tests.log && status=0 || status=$?
 # The closing line CI reads: N passed, N failed.
 sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' /tmp/galaxy-tests.log |

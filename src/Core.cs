@@ -42,19 +42,17 @@ public static class Core {
     /// </summary>
     public static bool ValidPath(string path) {
         if (path == null || !path.StartsWith("system/", StringComparison.OrdinalIgnoreCase)) return false;
-        if (path.Contains('\\') || path.Contains(':') || Path.IsPathRooted(path)) return false;
+        if (path.Contains('\\') || path.Contains(':')) return false;
         return path.Split('/').All(part => part != "" && part != "." && part != "..");
     }
 
     public static bool GameRunning(string root) {
         string exe = Path.Combine(Path.GetFullPath(root), "system", "L2.exe");
         foreach (Process process in Process.GetProcessesByName("L2")) {
+            // A process that has exited, or that belongs to another user, is not this game.
             try {
                 if (String.Equals(process.MainModule.FileName, exe, StringComparison.OrdinalIgnoreCase)) return true;
-            } catch (Win32Exception) {
-            } catch (InvalidOperationException) {
-                // The process has exited or belongs to another user.
-            }
+            } catch (Win32Exception) { } catch (InvalidOperationException) { }
         }
         return false;
     }
@@ -105,7 +103,7 @@ public static class Core {
                 throw new IntegrityException("Release manifest verification failed.");
         }
         ReleaseManifest manifest = new JavaScriptSerializer().Deserialize<ReleaseManifest>(Encoding.UTF8.GetString(json));
-        if (manifest == null || manifest.files == null || manifest.files.Any(f => f == null || !ValidPath(f.path)))
+        if (manifest == null || manifest.files == null || manifest.files.Any(f => !ValidPath(f.path)))
             throw new IntegrityException("Invalid release manifest.");
         return new TrustedRelease { Manifest = manifest, Bytes = json, Signature = signature, BaseUrl = baseUrl };
     }
@@ -151,8 +149,10 @@ public static class Core {
                 ReleaseFile file = pending[i];
                 // Downloads use 0 to 90 percent of the bar, evenly per file.
                 Progress(progress, i * 90 / pending.Count, "Updating " + file.path);
-                byte[] packed = DownloadBytes(archive, file.compressed_size, file.archive_offset);
-                string staged = Path.Combine(stage, i.ToString());
+                // A file with nothing in the archive is empty; no range is asked for it.
+                byte[] packed = file.compressed_size > 0 ? DownloadBytes(archive, file.compressed_size, file.archive_offset) : new byte[0];
+                string staged = Local(stage, file);
+                Directory.CreateDirectory(Path.GetDirectoryName(staged));
                 using (Stream input = file.compression == 1 ? (Stream)new DeflateStream(new MemoryStream(packed), CompressionMode.Decompress) : new MemoryStream(packed))
                 using (FileStream output = File.Create(staged)) {
                     byte[] buffer = new byte[64*1024];
@@ -160,15 +160,14 @@ public static class Core {
                     // Unpacking stops as soon as it passes the signed size.
                     while ((read = input.Read(buffer, 0, buffer.Length)) > 0 && output.Length <= file.size) output.Write(buffer, 0, read);
                 }
-                if (new FileInfo(staged).Length != file.size || !String.Equals(FileHash(staged), file.sha256, StringComparison.OrdinalIgnoreCase))
-                    throw new IntegrityException("Checksum mismatch for " + file.path + ". Update stopped.");
+                if (!Matches(stage, file)) throw new IntegrityException("Checksum mismatch for " + file.path + ". Update stopped.");
             }
             // Only a fully verified set is moved into place.
-            for (int i = 0; i < pending.Count; i++) {
-                string destination = Local(root, pending[i]);
+            foreach (ReleaseFile file in pending) {
+                string destination = Local(root, file);
                 Directory.CreateDirectory(Path.GetDirectoryName(destination));
                 if (File.Exists(destination)) File.Delete(destination);
-                File.Move(Path.Combine(stage, i.ToString()), destination);
+                File.Move(Local(stage, file), destination);
             }
         } finally {
             CleanStage(root, stage);

@@ -68,8 +68,10 @@ public class LauncherTests {
                 Application.DoEvents();
                 Thread.Sleep(50);
             }
+            // Lets the job's last messages reach the form before it is disposed.
+            Thread.Sleep(500);
+            Application.DoEvents();
         }
-        Thread.Sleep(500);
         Assert.Equal(system, File.ReadAllText(started));
         Assert.Equal(File.ReadAllText(Path.Combine(Stubs, "client", "system", "l2.ini")), File.ReadAllText(Path.Combine(system, "l2.ini")));
     }

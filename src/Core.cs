@@ -119,14 +119,10 @@ public static class Core {
         return Trust(resource("release.json"), Encoding.ASCII.GetString(resource("release.sig")), null);
     }
 
-    static void Progress(Action<UpdateProgress> p, int n, string message) {
-        if (p != null) p(new UpdateProgress(n, message));
-    }
-
     public static void CheckAndUpdate(string root, Action<UpdateProgress> progress, string overrideUrl) {
         root = Path.GetFullPath(root);
         if (GameRunning(root)) throw new InvalidOperationException("Close Lineage II first.");
-        Progress(progress, 0, "Checking for updates...");
+        FullClient.Progress(progress, 0, "Checking for updates...");
         // Sources are tried as in FullClient.Install.
         string[] bases = overrideUrl != null ? new[] { overrideUrl } : new[] { "https://downloads.example/updates/interlude/", FallbackUrl };
         TrustedRelease release = null;
@@ -148,7 +144,7 @@ public static class Core {
             for (int i = 0; i < pending.Count; i++) {
                 ReleaseFile file = pending[i];
                 // Downloads use 0 to 90 percent of the bar, evenly per file.
-                Progress(progress, i * 90 / pending.Count, "Updating " + file.path);
+                FullClient.Progress(progress, i * 90 / pending.Count, "Updating " + file.path);
                 // A file with nothing in the archive is empty; no range is asked for it.
                 byte[] packed = file.compressed_size > 0 ? DownloadBytes(archive, file.compressed_size, file.archive_offset) : new byte[0];
                 string staged = Local(stage, file);
@@ -172,7 +168,7 @@ public static class Core {
         } finally {
             CleanStage(root, stage);
         }
-        Progress(progress, 100, "The system files are up to date.");
+        FullClient.Progress(progress, 100, "The system files are up to date.");
     }
 }
 }

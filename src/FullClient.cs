@@ -63,7 +63,7 @@ public static class FullClient {
         return path.Contains('/');
     }
 
-    static void Progress(Action<UpdateProgress> p, int n, string message) {
+    internal static void Progress(Action<UpdateProgress> p, int n, string message) {
         if (p != null) p(new UpdateProgress(n, message));
     }
 

@@ -63,8 +63,8 @@ public static class FullClient {
         return path.Contains('/');
     }
 
-    internal static void Progress(Action<UpdateProgress> p, int n, string message) {
-        if (p != null) p(new UpdateProgress(n, message));
+    internal static void Progress(Action<UpdateProgress> progress, int percent, string message) {
+        if (progress != null) progress(new UpdateProgress(percent, message));
     }
 
     public static void Install(string root, Action<UpdateProgress> progress, string overrideUrl) {

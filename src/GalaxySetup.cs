@@ -46,10 +46,10 @@ namespace GalaxyLauncher
         public int Percent;
         public string Message;
 
-        public UpdateProgress(int p, string m)
+        public UpdateProgress(int percent, string message)
         {
-            Percent = p;
-            Message = m;
+            Percent = percent;
+            Message = message;
         }
     }
 
@@ -58,6 +58,6 @@ namespace GalaxyLauncher
     /// </summary>
     public sealed class IntegrityException : Exception
     {
-        public IntegrityException(string m) : base(m) { }
+        public IntegrityException(string message) : base(message) { }
     }
 }
